@@ -55,7 +55,7 @@ namespace EditRegistKey
                     RegistrySecurity rs = new RegistrySecurity();
                     rs.AddAccessRule(new RegistryAccessRule(
                         "Everyone",
-                        RegistryRights.FullControl,
+                        RegistryRights.ReadKey | RegistryRights.WriteKey,
                         InheritanceFlags.None,
                         PropagationFlags.None,
                         AccessControlType.Allow));
@@ -114,21 +114,21 @@ namespace EditRegistKey
 
                 accessRuleAuthentuser.AddAccessRule(new RegistryAccessRule(
                     "Authenticated Users",
-                    RegistryRights.FullControl,
+                    RegistryRights.ReadKey | RegistryRights.WriteKey,
                     InheritanceFlags.None,
                     PropagationFlags.None,
                     AccessControlType.Allow));
 
                 accessRuleUsers.AddAccessRule(new RegistryAccessRule(
                     "Users",
-                    RegistryRights.FullControl,
+                    RegistryRights.ReadKey | RegistryRights.WriteKey,
                     InheritanceFlags.None,
                     PropagationFlags.None,
                     AccessControlType.Allow));
 
                 accessRuleEveryone.AddAccessRule(new RegistryAccessRule(
                     "Everyone",
-                    RegistryRights.FullControl,
+                    RegistryRights.ReadKey | RegistryRights.WriteKey,
                     InheritanceFlags.None,
                     PropagationFlags.None,
                     AccessControlType.Allow));
@@ -202,8 +202,10 @@ namespace EditRegistKey
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -50,9 +50,12 @@ namespace EditRegistKey.Tests
             return path;
         }
 
-        static string RecordedAccount(RegistryKey key)
+        // Everyone may read and write the key, but not take it over.
+        static void AssertEveryoneMayReadAndWrite(RegistryKey key)
         {
-            return RegistryAccessControl.SetSecurities[key.Name].Rules.Single().IdentityReference.Value;
+            var rule = RegistryAccessControl.SetSecurities[key.Name].Rules.Single();
+            Assert.Equal("Everyone", rule.IdentityReference.Value);
+            Assert.Equal(RegistryRights.ReadKey | RegistryRights.WriteKey, rule.RegistryRights);
         }
 
         [Fact]
@@ -66,7 +69,7 @@ namespace EditRegistKey.Tests
                 Assert.Equal("", key.GetValue("ProxyPort"));
                 Assert.Equal("1", key.GetValue("ConsoleMode"));
                 Assert.True(Guid.TryParse((string)key.GetValue("Seed"), out _));
-                Assert.Equal("Everyone", RecordedAccount(key));
+                AssertEveryoneMayReadAndWrite(key);
             }
         }
 
@@ -114,7 +117,7 @@ namespace EditRegistKey.Tests
                 Assert.Equal("proxy.local", key.GetValue("ProxyFQDN"));
                 Assert.Equal("8080", key.GetValue("Port"));
                 Assert.Null(key.GetValue("Seed"));
-                Assert.Equal("Everyone", RecordedAccount(key));
+                AssertEveryoneMayReadAndWrite(key);
                 using (var sub = key.OpenSubKey("Sub"))
                     Assert.Equal("w", sub.GetValue("V"));
             }
